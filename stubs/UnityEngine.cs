@@ -92,7 +92,7 @@ namespace UnityEngine
             var c = (T)Activator.CreateInstance(typeof(T), true);
             c.gameObject = this;
             components.Add(c);
-            typeof(T).GetMethod("Awake", Members)?.Invoke(c, null);
+            EngineLoop.Message(c, "Awake");
             return c;
         }
 
@@ -125,7 +125,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool startCalled;
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.Start(this, routine);
     }
 
@@ -238,6 +237,12 @@ namespace UnityEngine
     public static class EngineLoop
     {
         private static readonly List<Coroutine> Routines = new List<Coroutine>();
+        // Behaviours whose Start has run; a clone is a new object and gets its own Start.
+        private static readonly HashSet<MonoBehaviour> Started = new HashSet<MonoBehaviour>();
+
+        // Calls the engine message (Awake, Start, Update) if the behaviour's class declares it.
+        internal static void Message(Component target, string name)
+            => target.GetType().GetMethod(name, Object.Members)?.Invoke(target, null);
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
@@ -255,9 +260,8 @@ namespace UnityEngine
             foreach (var b in Object.Live.OfType<MonoBehaviour>().ToArray())
             {
                 if (b == null) continue;
-                if (!b.startCalled) b.GetType().GetMethod("Start", Object.Members)?.Invoke(b, null);
-                b.startCalled = true;
-                b.GetType().GetMethod("Update", Object.Members)?.Invoke(b, null);
+                if (Started.Add(b)) Message(b, "Start");
+                Message(b, "Update");
             }
             foreach (var c in Routines.ToArray())
                 if (c.owner == null || !c.Resume()) Routines.Remove(c);
