@@ -3,7 +3,7 @@
  * and picks the quick or base duration, depending on whether a tool named "Quickbind" is equipped
  * for the current crest. It clamps that value to 0.2–5 s and writes it into every
  * TimeLimitSetV2.TimeDelay found in the three charge states. The first Tick that sees a hero also
- * rescales three bind animation clips to the configured seconds; once the FSM is found, it logs
+ * rescales three bind animation clips to the configured seconds, clamped the same way; once the FSM is found, it logs
  * every TimeDelay in it one time. The target Tick caches is read through CurrentTarget by a
  * Harmony prefix on TimeLimitSetV2.OnEnter, which rewrites the delay on state entry, so the prefix
  * does nothing until Tick has stored a target.
@@ -68,7 +68,7 @@ namespace ShardVariants
                 // The flag is set before the work, so an exception inside RetimeClips does not
                 // cause a retry on every Tick.
                 _clipsDone = true;
-                RetimeClips(hero, baseSec.Value, quickSec.Value);
+                RetimeClips(hero, Mathf.Clamp(baseSec.Value, 0.2f, 5.0f), Mathf.Clamp(quickSec.Value, 0.2f, 5.0f));
             }
 
             if (_bindFsm == null)

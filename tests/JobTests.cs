@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using ShardVariants;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -227,6 +228,10 @@ public class JobTests
             plugin.BindBaseSeconds.Value = 6f;
             EngineLoop.Step(Host.Frame);
             Assert.Equal(new[] { 5f, 5f, 5f, 1.2f }, Host.BindStates.Select(Host.TimeDelay));
+            // 动画片段与充能时长用同样夹紧后的秒数
+            typeof(BindSpeedTweaker).GetField("_clipsDone", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+            EngineLoop.Step(Host.Frame);
+            Assert.Equal(new[] { 2.4f, 2.4f, 20f }, clips.Select(c => c.fps));
 
             var quickbind = ScriptableObject.CreateInstance<ToolItem>();
             quickbind.name = "Quickbind";
