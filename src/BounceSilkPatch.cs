@@ -5,13 +5,10 @@
  * silk once until ResetAll empties the set. HandleHit is public so other hit sources can reuse it
  * with their own label, and exceptions on the postfix path are logged rather than passed on.
  */
-using BepInEx.Logging;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.U2D;
-using UObject = UnityEngine.Object;
 
 namespace ShardVariants;
 

@@ -7,12 +7,9 @@
  * RunArenaTest. RunArenaHookTest instead drives DoEndBattle twice, once with clearDeathDrops set
  * and once without.
  */
-using BepInEx.Logging;
 using System.Collections;
 using UnityEngine;
-using UnityEngine.U2D;
 using System.Reflection;
-using UObject = UnityEngine.Object;
 
 
 namespace ShardVariants;

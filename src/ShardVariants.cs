@@ -10,9 +10,7 @@
  */
 using System;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using UnityEngine;
 using HarmonyLib;
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.SceneManagement, UnityEngine.U2D): a plain
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.SceneManagement): a plain
 // replacement with only the members that ShardVariants, its example and its tests use. Nothing is
 // rendered; EngineLoop.Step plays the part of one frame of the engine's player loop.
 using System;
@@ -303,9 +303,4 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
         }
     }
-}
-
-namespace UnityEngine.U2D
-{
-    public class SpriteAtlas : Object { }
 }
