@@ -145,8 +145,6 @@ namespace ShardVariants
                 "[BOSSDROP] " + hm.name + " 无掉落 → 补发 " + item.name + "（" + ActLabel() + "）");
         }
 
-        internal static string ActLabelPublic() { return ActLabel(); }
-
         // ------- 共用基础工具 -------
 
         /// <summary>清空补发去重记录。</summary>
@@ -186,7 +184,7 @@ namespace ShardVariants
             return false;
         }
 
-        private static string ActLabel()
+        internal static string ActLabel()
         {
             PlayerData pd = PlayerData.instance;
             if (pd == null) return "未知";

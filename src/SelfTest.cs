@@ -38,7 +38,7 @@ internal static class SelfTest
         yield return new WaitForSeconds(4f);
 
         log?.LogInfo("[SELFTEST] === 假斗兽场结算测试 ===");
-        log?.LogInfo("[SELFTEST] 当前幕: " + BossDropPatch.ActLabelPublic());
+        log?.LogInfo("[SELFTEST] 当前幕: " + BossDropPatch.ActLabel());
 
         // 假斗兽场：一个 wave + arena
         var arenaGo = new GameObject("SyntheticArena");
@@ -149,7 +149,7 @@ internal static class SelfTest
         yield return new WaitForSeconds(2f);
 
         log?.LogInfo("[SELFTEST] === 假 Boss 掉落测试 ===");
-        log?.LogInfo("[SELFTEST] 当前幕: " + BossDropPatch.ActLabelPublic());
+        log?.LogInfo("[SELFTEST] 当前幕: " + BossDropPatch.ActLabel());
 
         var host = new GameObject("SyntheticBoss_NoDrops");
         // Two units to the right of the hero, which is where the final log tells the tester to

@@ -39,12 +39,8 @@ namespace ShardVariants
         private const float OriginalDelay = 1.2f;
 
         // 缚丝相关状态 —— 原版充能只在这三个分支发生，其他状态（如 loop, Cast Chain 等）绝不能降速
-        internal static readonly string[] ChargeStatesPublic = new[] { "Bind Ground", "Bind Air", "Witch Tentacles?" };
-        /// <summary>
-        /// Same array instance as ChargeStatesPublic, so Tick and the prefix always filter on an
-        /// identical list of exact, case-sensitive state names.
-        /// </summary>
-        private static readonly string[] ChargeStates = ChargeStatesPublic;
+        // Tick and the prefix both filter on this list of exact, case-sensitive state names.
+        internal static readonly string[] ChargeStates = new[] { "Bind Ground", "Bind Air", "Witch Tentacles?" };
 
         /// <summary>
         /// One-shot flags: clips are retimed with the config values of the first Tick that finds a
@@ -245,7 +241,7 @@ namespace ShardVariants
                 string activeState = __instance.Fsm.ActiveStateName ?? "";
                 // Uses the FSM's currently active state name; entering any other state of the Bind
                 // FSM leaves its delay untouched.
-                if (System.Array.IndexOf(BindSpeedTweaker.ChargeStatesPublic, activeState) < 0) return;
+                if (System.Array.IndexOf(BindSpeedTweaker.ChargeStates, activeState) < 0) return;
 
                 float current = tdField.Value;
                 if (current < 0.2f) return;                    // 已极短则放行
