@@ -195,8 +195,7 @@ namespace ShardVariants
         // ------- 反射工具 -------
         private static bool ReadBool(object obj, string field)
         {
-            var f = obj.GetType().GetField(field,
-                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            var f = obj.GetType().GetField(field, BF);
             if (f == null) return false;
             object v = f.GetValue(obj);
             // A missing field or a non-bool value reads as false.
@@ -205,8 +204,7 @@ namespace ShardVariants
 
         private static int ReadInt(object obj, string field)
         {
-            var f = obj.GetType().GetField(field,
-                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            var f = obj.GetType().GetField(field, BF);
             if (f == null) return -1;
             object v = f.GetValue(obj);
             // A missing field or a non-int value reads as -1.
@@ -219,16 +217,14 @@ namespace ShardVariants
         /// </summary>
         private static bool HasOwnDrops(BattleScene scene)
         {
-            var waves = typeof(BattleScene).GetField("waves",
-                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            var waves = typeof(BattleScene).GetField("waves", BF);
             var list = waves?.GetValue(scene) as System.Collections.IList;
             if (list == null || list.Count == 0) return false;
 
             foreach (var w in list)
             {
                 if (w == null) continue;
-                var clearDeath = typeof(BattleWave).GetField("clearDeathDrops",
-                    BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                var clearDeath = typeof(BattleWave).GetField("clearDeathDrops", BF);
                 // A wave type without the field is treated as clearing drops and does not count.
                 if (clearDeath == null) continue;
                 object v = clearDeath.GetValue(w);

@@ -119,7 +119,7 @@ namespace ShardVariants
             bool isBoss = (known || inBosses || inLookup || bigHp || forced) && IsRealEnemy(hm);
             if (!isBoss) return;
 
-            if (HasOwnDrops(hm))
+            if (hasDrops)
             {
                 ShardVariantsPlugin.Log?.LogInfo("[BOSSDROP] " + hm.name + " 自带掉落，跳过");
                 return;
@@ -226,9 +226,8 @@ namespace ShardVariants
                     {
                         if (d == null) continue;
                         var item = Read(d, "item") as ScriptableObject;
-                        // The first test checks the raw reference; the second uses Unity's
-                        // overloaded equality, so a destroyed asset does not count as a drop.
-                        if ((object)item != null && item != null) return true;
+                        // Uses Unity's overloaded equality, so a destroyed asset does not count as a drop.
+                        if (item != null) return true;
                     }
                 }
             }
