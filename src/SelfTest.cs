@@ -57,7 +57,7 @@ internal static class SelfTest
 
         var pd = PlayerData.instance;
         // Keeps the real act flags so they can be put back after the loop.
-        var old2 = pd.act2Started; var old3 = pd.blackThreadWorld;
+        var oldAct2Started = pd.act2Started; var oldBlackThreadWorld = pd.blackThreadWorld;
         var run = typeof(ArenaDropPatch).GetMethod("GrantAfterGates",
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
         for (int act = 1; act <= 3; act++)
@@ -77,7 +77,7 @@ internal static class SelfTest
             }
             else yield return null;
         }
-        pd.act2Started = old2; pd.blackThreadWorld = old3;
+        pd.act2Started = oldAct2Started; pd.blackThreadWorld = oldBlackThreadWorld;
         UnityEngine.Object.Destroy(arenaGo);
         log?.LogInfo("[SELFTEST] 假斗兽场测试结束（念珠应出现在英雄身上方）");
     }
@@ -113,19 +113,19 @@ internal static class SelfTest
 
         // Pass 0 sets clearDeathDrops true and expects a reward; pass 1 sets it false and expects
         // a skip.
-        for (int i2 = 0; i2 < 2; i2++)
+        for (int pass = 0; pass < 2; pass++)
         {
-            bool withDrops = i2 == 0;
-            var go = new GameObject("SyntheticArenaHook_" + (withDrops ? "Clear" : "Keep"));
+            bool clearDeathDrops = pass == 0;
+            var go = new GameObject("SyntheticArenaHook_" + (clearDeathDrops ? "Clear" : "Keep"));
             go.transform.position = HeroController.instance.transform.position;
             var arena = go.AddComponent<BattleScene>();
             var waveGo = new GameObject("Wave");
             waveGo.transform.SetParent(go.transform);
             var wave = waveGo.AddComponent<BattleWave>();
-            typeof(BattleWave).GetField("clearDeathDrops", BF)?.SetValue(wave, withDrops);
+            typeof(BattleWave).GetField("clearDeathDrops", BF)?.SetValue(wave, clearDeathDrops);
             arena.waves = new System.Collections.Generic.List<BattleWave> { wave };
 
-            log?.LogInfo($"[SELFTEST] === 真实入口测试：clearDeathDrops={withDrops}（期望{(withDrops ? "补发念珠" : "跳过")}）===");
+            log?.LogInfo($"[SELFTEST] === 真实入口测试：clearDeathDrops={clearDeathDrops}（期望{(clearDeathDrops ? "补发念珠" : "跳过")}）===");
             // A failing DoEndBattle is only logged, so the wait, the cleanup and the second pass
             // still run; the yields stay outside the try because C# forbids yield return inside a
             // try that has a catch.
@@ -174,7 +174,7 @@ internal static class SelfTest
         log?.LogInfo($"[SELFTEST] 假 boss 是否自带掉落: {has}（期望 False）");
 
         var pd = PlayerData.instance;
-        var old2 = pd.act2Started; var old3 = pd.blackThreadWorld;
+        var oldAct2Started = pd.act2Started; var oldBlackThreadWorld = pd.blackThreadWorld;
         for (int act = 1; act <= 3; act++)
         {
             pd.act2Started = act >= 2; pd.blackThreadWorld = act >= 3;
@@ -185,7 +185,7 @@ internal static class SelfTest
             InvokeTryAddDrop(hm);
             yield return new WaitForSeconds(1f);
         }
-        pd.act2Started = old2; pd.blackThreadWorld = old3;
+        pd.act2Started = oldAct2Started; pd.blackThreadWorld = oldBlackThreadWorld;
         // Restores the previous controller before the synthetic objects are destroyed.
         scInstField?.SetValue(null, oldSc);
         UnityEngine.Object.Destroy(host);
