@@ -36,7 +36,7 @@ namespace ShardVariants
         private static PlayMakerFSM _bindFsm;
 
         // 原版缚丝充能状态里的 TimeLimitSetV2.TimeDelay 值
-        private const float OriginalDelay = 1.2f;
+        internal const float OriginalDelay = 1.2f;
 
         // 缚丝相关状态 —— 原版充能只在这三个分支发生，其他状态（如 loop, Cast Chain 等）绝不能降速
         // Tick and the prefix both filter on this list of exact, case-sensitive state names.

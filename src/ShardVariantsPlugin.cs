@@ -58,7 +58,7 @@ namespace ShardVariants
             SkipBosses = Config.Bind("Boss", "SkipBosses", "Black_Thread_Core", "按名字跳过（分号分隔；原版已有脚本奖励）").Value;
             BounceDebug = Config.Bind("Bounce", "BounceDebug", false, "输出弹跳物命中的调试日志").Value;
             ForcedNailDamage = Config.Bind("Combat", "ForcedNailDamage", 0, "骨钉伤害强制值（0 = 不改）").Value;
-            BindBaseSeconds = Config.Bind("Bind", "BaseSeconds", 1.2f, "缚丝充能秒数（原版 1.2）");
+            BindBaseSeconds = Config.Bind("Bind", "BaseSeconds", BindSpeedTweaker.OriginalDelay, "缚丝充能秒数（原版 1.2）");
             BindQuickSeconds = Config.Bind("Bind", "QuickSeconds", 0.6f, "装备注丝套针时的缚丝充能秒数");
             BindQuickCompensation = Config.Bind("Bind", "QuickCompensation", 0f, "注丝套针前摇补偿秒数");
             bool bossSelfTest = Config.Bind("SelfTest", "RunBossTest", false, "启动后运行 Boss 与斗兽场掉落自检").Value;
