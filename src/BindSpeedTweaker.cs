@@ -3,10 +3,10 @@
  * and picks the quick or base duration, depending on whether a tool named "Quickbind" is equipped
  * for the current crest. It clamps that value to 0.2–5 s and writes it into every
  * TimeLimitSetV2.TimeDelay found in the three charge states. The first Tick that sees a hero also
- * rescales three bind animation clips to the configured seconds, clamped the same way; once the FSM is found, it logs
- * every TimeDelay in it one time. The target Tick caches is read through CurrentTarget by a
- * Harmony prefix on TimeLimitSetV2.OnEnter, which rewrites the delay on state entry, so the prefix
- * does nothing until Tick has stored a target.
+ * rescales three bind animation clips to the configured seconds, clamped the same way; once the
+ * FSM is found, it logs every TimeDelay in it one time. The target Tick caches is read through
+ * CurrentTarget by a Harmony prefix on TimeLimitSetV2.OnEnter, which rewrites the delay on state
+ * entry, so the prefix does nothing until Tick has stored a target.
  */
 using System;
 using System.Linq;
